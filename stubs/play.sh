@@ -17,6 +17,6 @@ if [ ! -d "$plugins" ]; then
 fi
 mkdir -p "$plugins/RoundsLanPhoton" "$game/LocalAppData"
 cp -r "$top/src/$out/RoundsLanPhoton.dll" "$top/src/$out/luxon" "$plugins/RoundsLanPhoton/"
-export LOCALAPPDATA=$game/LocalAppData PATH=$here/bin:$PATH
+export LOCALAPPDATA=$game/LocalAppData PATH=$here/windows:$PATH
 cd "$game"
 exec "$here/lan.sh" "$pc" dotnet "$here/Game/$out/Assembly-CSharp.dll" "$game"
