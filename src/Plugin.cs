@@ -377,9 +377,10 @@ namespace RoundsLanPhoton
                     }
                 }
 
-                // Event-based toggle as well (works with the experimental input system too).
+                // Event-based toggle for hosts on the experimental input system, where the legacy
+                // keyboard API threw in Update; otherwise Update has already toggled on this key press.
                 Event e = Event.current;
-                if (e != null && e.type == EventType.KeyDown && e.keyCode == _toggleKey)
+                if (_inputWarned && e != null && e.type == EventType.KeyDown && e.keyCode == _toggleKey)
                 {
                     _uiVisible = !_uiVisible;
                     LogLine("panel " + (_uiVisible ? "shown" : "hidden") + " by " + _toggleKey.ToString());
