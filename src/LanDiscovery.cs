@@ -157,7 +157,7 @@ namespace RoundsLanPhoton
         {
             long now = DateTime.UtcNow.Ticks;
             // Every 3 seconds while no host has answered, every 15 once one has.
-            long period = 10L * TimeSpan.TicksPerSecond * (BeaconsHeard == 0 ? 3 : 15);
+            long period = TimeSpan.TicksPerSecond * (BeaconsHeard == 0 ? 3 : 15);
             if (now - _lastQueryTicks < period) return;
             _lastQueryTicks = now;
 
