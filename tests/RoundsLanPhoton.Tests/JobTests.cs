@@ -22,6 +22,13 @@ namespace RoundsLanPhoton.Tests
             pc.WaitFor("host -> OK: room '" + room + "' on 127.0.0.1:5055, you are the master");
         }
 
+        static void Join(Pc pc, string room)
+        {
+            pc.WaitFor(@"using the discovered server 10\.77\.0\.1:5055");
+            OpenLanPage(pc, room);
+            pc.Send("click JOIN");
+        }
+
         [Fact]
         public void Start_WritesEveryEntryAndReadsAnEditBack()
         {
@@ -76,9 +83,7 @@ namespace RoundsLanPhoton.Tests
             using var pc1 = new Pc("pc1").Start();
             using var pc2 = new Pc("pc2").Start();
             Host(pc1, "r1");
-            pc2.WaitFor(@"using the discovered server 10\.77\.0\.1:5055");
-            OpenLanPage(pc2, "r1");
-            pc2.Send("click JOIN");
+            Join(pc2, "r1");
             pc2.WaitFor("join -> OK: joined 'r1' on 10.77.0.1:5055, master is the other player");
             pc2.WaitFor("players=2");
         }
@@ -89,9 +94,7 @@ namespace RoundsLanPhoton.Tests
             using var pc1 = new Pc("pc1").Start();
             using var pc2 = new Pc("pc2").Start();
             Host(pc1, "r1");
-            pc2.WaitFor("using the discovered server");
-            OpenLanPage(pc2, "r1");
-            pc2.Send("click JOIN");
+            Join(pc2, "r1");
             pc2.WaitFor("join -> OK");
             pc2.Send("click BACK");
             pc2.Send("click LAN");
@@ -116,9 +119,7 @@ namespace RoundsLanPhoton.Tests
 
             Host(pc, "r1");
             using var pc2 = new Pc("pc2").Start();
-            pc2.WaitFor("using the discovered server");
-            OpenLanPage(pc2, "nowhere");
-            pc2.Send("click JOIN");
+            Join(pc2, "nowhere");
             pc2.WaitFor("op 226 'nowhere' failed: no room named nowhere");
             pc2.WaitFor("join -> FAILED: join was sent, but no room opened", 30);
             pc2.WaitFor("LAN session ended \\(the LAN attempt failed\\)");
