@@ -155,6 +155,7 @@ namespace RoundsLanPhoton.Tests
         [Fact]
         public void Discovery_ABeaconIsHeardAndAnswersQueries()
         {
+            Assert.True(Directory.Exists("/sys/class/net/lan1"), "discovery broadcasts: run the tests inside the stand-in LAN (stubs/lan.sh pc1)");
             const int port = 47901;
             string found = null;
             using var beacon = new LanDiscovery(port, true, "10.77.0.1", 5055, null, null);
