@@ -23,7 +23,7 @@ namespace Photon.Realtime
 
     public enum ClientState
     {
-        PeerCreated = 0, ConnectingToGameServer = 2, Joining = 5, Joined = 9, Leaving = 10,
+        PeerCreated = 0, ConnectingToGameServer = 2, Joining = 5, Joined = 9,
         ConnectingToMasterServer = 12, Disconnected = 14, ConnectedToMasterServer = 15,
     }
 

@@ -74,7 +74,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
         public static float unscaledDeltaTime { get; internal set; }
         public static float timeSinceLevelLoad => realtimeSinceStartup - levelStart;
-        public static int frameCount { get; internal set; }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -121,7 +120,6 @@ namespace UnityEngine
             float now = Time.realtimeSinceStartup;
             Time.unscaledDeltaTime = _lastFrame > 0f ? now - _lastFrame : 0f;
             _lastFrame = now;
-            Time.frameCount++;
             var key = Input.NextFrame();
             foreach (var mb in Active().Where(b => !b.started)) { mb.started = true; Send(mb, "Start"); }
             foreach (var mb in Active()) Send(mb, "Update");
