@@ -98,7 +98,7 @@ namespace RoundsLanPhoton
                 yield return GameRestart(pn);
                 if (GetBool(pn, "InRoom"))
                 {
-                    report(false, "could not leave '" + current + "' (state " + StateName(pn) + ")");
+                    Fail(report, "could not leave '" + current + "' (state " + StateName(pn) + ")");
                     yield break;
                 }
             }
