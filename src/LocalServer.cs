@@ -50,12 +50,13 @@ internal static class LocalServer
         return PortTaken(Plugin.Port.Value);
     }
 
-    /// Whether anything is already listening on a UDP port.
+    /// Whether anything is already listening on a port, over UDP or TCP (the master's ws port).
     static bool PortTaken(int port)
     {
         try
         {
-            foreach (var l in IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners())
+            var props = IPGlobalProperties.GetIPGlobalProperties();
+            foreach (var l in props.GetActiveUdpListeners().Concat(props.GetActiveTcpListeners()))
                 if (l.Port == port) return true;
         }
         catch { }
