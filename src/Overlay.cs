@@ -17,9 +17,10 @@ namespace RoundsLanPhoton
         private static float _lastFontTry;
 
         /// <summary>
-        /// The face the game's own UI is drawn in, or null until one of it has
-        /// been seen.  Loading tries again a few seconds after the last attempt
-        /// instead of giving up for good after a very early call.
+        /// The face the game's own UI is drawn in; until one of it has been
+        /// seen, the engine's own, or null.  Loading tries again a few seconds
+        /// after the last attempt instead of giving up for good after a very
+        /// early call.
         /// </summary>
         internal static Font GameFont()
         {
@@ -50,7 +51,8 @@ namespace RoundsLanPhoton
                     Plugin.Log.LogInfo("[LAN] panel font: using the game's font '" + name + "'");
                     break;
                 }
-                if (_gameFont == null) _gameFont = fallback;
+                // The engine's font is only a stand-in until the game's turns up, so it is not kept.
+                if (_gameFont == null && fallback != null) return fallback;
                 if (_gameFont == null)
                     Plugin.Log.LogInfo("[LAN] panel font: nothing suitable loaded yet, will look again");
             }
