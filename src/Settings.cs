@@ -80,7 +80,7 @@ namespace RoundsLanPhoton
             // "TrueTrueFalseTrueTrue".
             if (verbose)
                 Plugin.Log.LogInfo(string.Format(
-                    "[LAN] applied ({0}): Server={1} Port={2} UseNameServer=false AppId={3} sets={4}{5}{6}{7}",
+                    "[LAN] applied ({0}): Server={1} Port={2} UseNameServer=false AppId={3} sets={4}{5}{6}{7}{8}",
                     why, Plugin.Address.Value, Plugin.Port.Value,
                     string.IsNullOrEmpty(Plugin.AppId.Value) ? "(game default)" : Plugin.AppId.Value,
                     okServer, okPort, okLookup, okRegion, okAppId));
