@@ -14,7 +14,7 @@ namespace RoundsLanPhoton
         /// </summary>
         internal static int PatchAll()
         {
-            var harmony = new Harmony("galrelor.rounds.lanphoton");
+            var harmony = new Harmony(Plugin.Guid);
             int count = 0;
             foreach (var target in ConnectMethods())
                 if (Patch(harmony, target)) count++;

@@ -138,7 +138,7 @@ namespace RoundsLanPhoton
             // width can be changed in the config file
             float width = Mathf.Clamp(Plugin.UiWidth.Value, 320f, 900f);
             GUILayout.BeginArea(new Rect(left, top, width, h), GUI.skin.box);
-            GUILayout.Label("ROUNDS LAN Photon  0.8.0", _title);
+            GUILayout.Label("ROUNDS LAN Photon  " + plugin.PluginVersionString, _title);
             GUILayout.Label("Toggle this panel with " + Plugin.UiToggleKey.Value, _small);
             GUILayout.Space(4);
 
@@ -233,7 +233,7 @@ namespace RoundsLanPhoton
                 GUILayout.Label("   " + a, _small);
 
             GUILayout.Space(2);
-            GUILayout.Label("Config: BepInEx/config/galrelor.rounds.lanphoton.cfg", _small);
+            GUILayout.Label("Config: BepInEx/config/" + Plugin.Guid + ".cfg", _small);
             GUILayout.EndArea();
         }
     }
