@@ -322,7 +322,7 @@ namespace RoundsLanPhoton
         private static void BeforeConnect(object[] __args)
         {
             if (!Plugin.Redirecting) return;
-            try { Settings.Apply("prefix " + "BeforeConnect"); }
+            try { Settings.Apply("prefix BeforeConnect"); }
             catch (Exception ex) { Plugin.Log.LogError("[LAN] prefix failed: " + ex); }
         }
 
@@ -345,7 +345,7 @@ namespace RoundsLanPhoton
                         PhotonReflection.Get(appSettings, "Port"),
                         PhotonReflection.Get(appSettings, "UseNameServer")));
                     // The game may rewrite these during the connect; put ours back.
-                    Settings.Apply("postfix " + "AfterConnect", false);
+                    Settings.Apply("postfix AfterConnect", false);
                 }
             }
             catch (Exception ex)

@@ -241,7 +241,7 @@ namespace RoundsLanPhoton
                         if (mask.Length != 4) continue;
                         byte[] bcast = new byte[4];
                         for (int i = 0; i < 4; i++)
-                            bcast[i] = (byte)(self[i] | (byte)~mask[i]);
+                            bcast[i] = (byte)(self[i] | ~mask[i]);
                         res.Add(new KeyValuePair<string, IPAddress>(ip, new IPAddress(bcast)));
                     }
                 }

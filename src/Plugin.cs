@@ -408,11 +408,10 @@ namespace RoundsLanPhoton
 
         internal bool BecomeHost()
         {
-            bool was;
             // The return value reports whether Address had to be rewritten to loopback, so the
             // caller knows the config changed. The hosting PC's own client always connects to its
             // local server.
-            was = Address.Value != "127.0.0.1";
+            bool was = Address.Value != "127.0.0.1";
             if (was)
             {
                 Address.Value = "127.0.0.1";

@@ -67,8 +67,7 @@ namespace RoundsLanPhoton
                 {
                     // A throw here is caught below and does not undo the settings already written
                     // above.
-                    var fixed_ = Enum.Parse(enumType, want);
-                    prop.SetValue(networking, fixed_, null);
+                    prop.SetValue(networking, Enum.Parse(enumType, want), null);
                 }
             }
             catch (Exception ex)
