@@ -254,8 +254,8 @@ namespace RoundsLanPhoton
                 int split = result.LastIndexOf(':');
                 var suffix = split > 0 ? result.Substring(split + 1) : "";
                 var scheme = "";
-                int scheme_sep = result.IndexOf("://", System.StringComparison.Ordinal);
-                if (scheme_sep > 0) scheme = result.Substring(0, scheme_sep + 3);
+                int schemeEnd = result.IndexOf("://", System.StringComparison.Ordinal);
+                if (schemeEnd > 0) scheme = result.Substring(0, schemeEnd + 3);
                 if (suffix.Length == 0 || suffix.Contains("/")) return;
                 __result = scheme + Plugin.Address.Value + ":" + suffix;
                 if (__result != result)

@@ -376,11 +376,11 @@ namespace RoundsLanPhoton
         {
             object handler = null;
             MethodInfo restart = null;
-            Type thandler = PhotonReflection.FindType("NetworkConnectionHandler");
-            if (thandler != null)
+            Type tHandler = PhotonReflection.FindType("NetworkConnectionHandler");
+            if (tHandler != null)
             {
-                handler = PhotonReflection.GetStatic(thandler, "instance");
-                restart = thandler.GetMethod("NetworkRestart", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                handler = PhotonReflection.GetStatic(tHandler, "instance");
+                restart = tHandler.GetMethod("NetworkRestart", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
             }
             if (handler == null || restart == null)
             {

@@ -164,7 +164,7 @@ namespace RoundsLanPhoton
 
             // This runs before the startup log line, so a port of 0 or less is logged, and saved,
             // as 5055.
-            ApplyDiscoverySettingsToServer();
+            DefaultPortIfUnset();
             int patches = HarmonyPatcher.PatchAll();
             Log.LogInfo(string.Format("[LAN] ROUNDS LAN Photon {0} | enabled={1} server={2}:{3} | redirect={4} | harmony patches={5}",
                 PluginVersion, Enabled.Value, Address.Value, Port.Value,
@@ -500,7 +500,7 @@ namespace RoundsLanPhoton
             return "";
         }
 
-        private void ApplyDiscoverySettingsToServer()
+        private void DefaultPortIfUnset()
         {
             if (Port.Value <= 0) { Port.Value = 5055; }
         }
