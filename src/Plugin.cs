@@ -148,7 +148,7 @@ namespace RoundsLanPhoton
             ReconDump = Config.Bind<bool>("Tuning", "ReconDump", true, "On startup, write the networking API of the game (type and method names) into the BepInEx log. This is what lets us hook deeper paths, including the Steam lobby.");
             ReconTypes = Config.Bind<string>("Tuning", "ReconTypeFilters", "iLandfall.Network,NetworkConnectionHandler,Lobby,PhotonNetwork,ServerSettings,MenuPage,MainMenu,OnlineMenu,LocalMenu,MenuButton,MenuScreen", "Comma-separated substrings of type names to dump when ReconDump is on. The menu entries are what a native LAN section has to be built from.");
             DiscoveryMode = Config.Bind<string>("Discovery", "Mode", "auto", "auto = find the Photon server on the LAN by itself (recommended); host = this machine runs the Photon server and advertises it to the others; manual = use the Address below and do no discovery.");
-            DiscoveryPort = Config.Bind<int>("Discovery", "Port", 47777, "UDP port used for discovery. Must be the same on every machine.");
+            DiscoveryPort = Config.Bind<int>("Discovery", "Port", LanDiscovery.DefaultPort, "UDP port used for discovery. Must be the same on every machine.");
             DiscoveryTimeout = Config.Bind<float>("Discovery", "TimeoutSeconds", 15f, "In auto mode, how long to listen for the host before falling back to the Address below.");
             AdvertiseAddress = Config.Bind<string>("Discovery", "AdvertiseAddress", "", "Host mode only, leave blank to advertise this machine's own LAN address.");
             UiEnabled = Config.Bind<bool>("Panel", "Enabled", true, "The in-game LAN panel (drawn over the game by this plugin).");
